@@ -129,6 +129,18 @@ namespace CyreZo
 		private CurrentConnectionInfo curConInfo = new CurrentConnectionInfo();
 		#endregion
 
+		public OptionEdgePlugin(Device device) : base(device)
+		{
+			bugHandler = new BugsHandler.BugsHandler();
+			shutdownDevice = new ManualResetEvent(false);
+			thrdOptionEdge = new Thread(new ThreadStart(runOptionEdgeProcesses));
+			thrdOptionEdge.IsBackground = true;
+			rasCon = new RASConnection();
+			rasCon.TrafficOccurred += new TrafficOccurredDelegate(onRASTrafficOccurred);
+			curNetwork = new Gen25Network();
+			smsConfig = new SMSSettings();
+		}
+
 		#region Thread
 
 		private void runOptionEdgeProcesses()
