@@ -4,6 +4,7 @@ using System.Text;
 using System.Collections.Generic;
 using System.Threading;
 using System.Text.RegularExpressions;
+using System.Runtime.InteropServices;
 
 using CyreZo;
 
@@ -17,7 +18,12 @@ namespace ZMUtilities
 		private const int COMMAND_WAIT = 5000;
 		private const string OK = "(^|\n)OK\r\n$";
 
+		[DllImport("libc")]
+		private static extern int poll(int[] fds, int count, int timeout);
+		private const int POLLIN = 1;
+
 		private FileStream port;
+		private int[] pollfd;
 		private Thread thrdReader;
 		private StringBuilder received = new StringBuilder();
 
@@ -28,6 +34,8 @@ namespace ZMUtilities
 			Close();
 			//Win32 device path \\.\PORT: the part after it is the port's path here
 			port = new FileStream(portName.Replace(@"\\.\", ""), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+			//struct pollfd: the descriptor, then the events asked for (low half) and those that came
+			pollfd = new int[] { (int) port.SafeFileHandle.DangerousGetHandle(), POLLIN };
 			thrdReader = new Thread(new ThreadStart(readPort));
 			thrdReader.IsBackground = true;
 			thrdReader.Start();
@@ -35,18 +43,21 @@ namespace ZMUtilities
 
 		public void Close()
 		{
-			//Only an abort frees a thread blocked reading a tty
-			if(thrdReader != null)
+			//After the command under way; the reader waits on the port until it is aborted
+			lock(this)
 			{
-				thrdReader.Abort();
-				thrdReader.Join(2000);
-				thrdReader = null;
-			}
+				if(thrdReader != null)
+				{
+					thrdReader.Abort();
+					thrdReader.Join();
+					thrdReader = null;
+				}
 
-			if(port != null)
-			{
-				port.Close();
-				port = null;
+				if(port != null)
+				{
+					port.Close();
+					port = null;
+				}
 			}
 		}
 
@@ -62,8 +73,16 @@ namespace ZMUtilities
 
 			try
 			{
-				while((count = port.Read(buffer, 0, buffer.Length)) > 0)
+				//Waits a while at a time: a thread blocked in a read of a tty can miss the abort of Close
+				while(true)
 				{
+					if(poll(pollfd, 1, 100) <= 0)
+						continue;
+					lock(port)
+						count = port.Read(buffer, 0, buffer.Length);
+					if(count <= 0)
+						break;
+
 					lock(received)
 					{
 						received.Append(Encoding.ASCII.GetString(buffer, 0, count));
@@ -88,8 +107,12 @@ namespace ZMUtilities
 					received.Length = 0;
 
 				byte[] bytes = Encoding.ASCII.GetBytes(command + "\r");
-				port.Write(bytes, 0, bytes.Length);
-				port.Flush();
+				//One FileStream, one buffer: its reads and writes take turns
+				lock(port)
+				{
+					port.Write(bytes, 0, bytes.Length);
+					port.Flush();
+				}
 
 				DateTime end = DateTime.Now.AddMilliseconds(timeout);
 				lock(received)

@@ -20,7 +20,7 @@ namespace ModemSimulator
 		[DllImport("libc")]
 		private static extern int unlockpt(int fd);
 		[DllImport("libc")]
-		private static extern IntPtr ptsname(int fd);
+		private static extern int ptsname_r(int fd, StringBuilder name, int length);
 		[DllImport("libc")]
 		private static extern int tcgetattr(int fd, byte[] termios);
 		[DllImport("libc")]
@@ -29,6 +29,9 @@ namespace ModemSimulator
 		private static extern int tcsetattr(int fd, int when, byte[] termios);
 		[DllImport("libc")]
 		private static extern int symlink(string target, string link);
+		[DllImport("libc")]
+		private static extern int poll(int[] fds, int count, int timeout);
+		private const int POLLIN = 1;
 
 		private const int FORBIDDEN = 2;
 		private const int PHONEBOOK_SIZE = 250;
@@ -37,6 +40,7 @@ namespace ModemSimulator
 		private static readonly string[] numerics = { "23415", "23410", "23420" };
 
 		private FileStream master, slave;
+		private int[] pollfd;
 		private string link;
 		private Thread thrdAnswer;
 
@@ -76,12 +80,14 @@ namespace ModemSimulator
 
 			master = new FileStream("/dev/ptmx", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
 			int fd = (int) master.SafeFileHandle.DangerousGetHandle();
-			if(grantpt(fd) != 0 || unlockpt(fd) != 0)
+			StringBuilder port = new StringBuilder(256);
+			if(grantpt(fd) != 0 || unlockpt(fd) != 0 || ptsname_r(fd, port, port.Capacity) != 0)
 				throw new IOException("No pseudo-terminal.");
-			string port = Marshal.PtrToStringAnsi(ptsname(fd));
+			//struct pollfd: the descriptor, then the events asked for (low half) and those that came
+			pollfd = new int[] { fd, POLLIN };
 
 			//Own handle on the port, kept raw (no echo, no line editing) while the plug-in closes and reopens it
-			slave = new FileStream(port, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+			slave = new FileStream(port.ToString(), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
 			int slaveFd = (int) slave.SafeFileHandle.DangerousGetHandle();
 			byte[] termios = new byte[256];
 			tcgetattr(slaveFd, termios);
@@ -90,7 +96,7 @@ namespace ModemSimulator
 
 			this.link = link;
 			File.Delete(link);
-			if(symlink(port, link) != 0)
+			if(symlink(port.ToString(), link) != 0)
 				throw new IOException("Cannot link " + link + " to " + port);
 
 			thrdAnswer = new Thread(new ThreadStart(run));
@@ -101,6 +107,7 @@ namespace ModemSimulator
 		public void Dispose()
 		{
 			thrdAnswer.Abort();
+			thrdAnswer.Join();
 			master.Close();
 			slave.Close();
 			File.Delete(link);
@@ -109,21 +116,31 @@ namespace ModemSimulator
 		private void run()
 		{
 			StringBuilder line = new StringBuilder();
-			int b;
+			byte[] buffer = new byte[512];
+			int count;
 
 			try
 			{
-				while((b = master.ReadByte()) >= 0)
+				while(true)
 				{
-					//A command line ends with CR, a pdu after +CMGS with Ctrl-Z
-					if(b != (pduLength >= 0 ? 0x1A : '\r'))
-						line.Append((char) b);
-					else if(line.ToString().Trim().Length > 0)
+					//Waits a while at a time, so that the abort of Dispose never finds the thread in a read
+					if(poll(pollfd, 1, 100) <= 0)
+						continue;
+					if((count = master.Read(buffer, 0, buffer.Length)) <= 0)
+						break;
+
+					for(int i = 0; i < count; i++)
 					{
-						byte[] answer = Encoding.ASCII.GetBytes(Answer(line.ToString().Trim()));
-						line.Length = 0;
-						master.Write(answer, 0, answer.Length);
-						master.Flush();
+						//A command line ends with CR, a pdu after +CMGS with Ctrl-Z
+						if(buffer[i] != (pduLength >= 0 ? 0x1A : '\r'))
+							line.Append((char) buffer[i]);
+						else if(line.ToString().Trim().Length > 0)
+						{
+							byte[] answer = Encoding.ASCII.GetBytes(Answer(line.ToString().Trim()));
+							line.Length = 0;
+							master.Write(answer, 0, answer.Length);
+							master.Flush();
+						}
 					}
 				}
 			}

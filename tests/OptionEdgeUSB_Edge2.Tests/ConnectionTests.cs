@@ -27,7 +27,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 				rig.Open();
 				Assert.True(rig.Plugin.Connect(profile("*99***1#")));
 				Assert.Contains("\"internet.test\"", rig.Modem.Answer("AT+CGDCONT?"));
-				Assert.Equal(new string[] { "ConnectionStateChanged 10207", "ConnectionStateChanged 10202" }, rig.Events.FindAll(e => e.StartsWith("Connection")).ToArray());
+				Assert.Equal(new string[] { "ConnectionStateChanged 10207", "ConnectionStateChanged 10202" }, rig.Recorded("Connection"));
 				Assert.True(IPAddress.IsLoopback(IPAddress.Parse(rig.Plugin.ConnectInfo.IPAddress)));
 				Assert.True(rig.WaitFor("TrafficOccurred", 5));
 				Assert.Equal(0, rig.Plugin.SendSMS("0011000B914477214365F70000AA05C8329BFD06"));
@@ -42,7 +42,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 				rig.Open();
 				rig.Plugin.Connect(profile("*99***1#"));
 				Assert.True(rig.Plugin.Disconnect());
-				Assert.Contains("ConnectionStateChanged 10204", rig.Events);
+				Assert.True(rig.WaitFor("ConnectionStateChanged 10204", 0));
 				Assert.Equal("", rig.Plugin.ConnectInfo.IPAddress);
 				Assert.Equal(3, rig.Plugin.ScanForNetworks().Length);
 			}

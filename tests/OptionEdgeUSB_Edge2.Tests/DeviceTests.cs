@@ -13,7 +13,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 			using(Rig rig = new Rig())
 			{
 				Assert.True(rig.Open());
-				Assert.Equal(new string[] { "DeviceInitialized 10006", "DeviceInitialized 10007", "DeviceInitialized 10004" }, rig.Events.FindAll(e => e.StartsWith("DeviceInitialized")).ToArray());
+				Assert.Equal(new string[] { "DeviceInitialized 10006", "DeviceInitialized 10007", "DeviceInitialized 10004" }, rig.Recorded("DeviceInitialized"));
 				Assert.True(rig.Plugin.SIMStatus.getStatus(SIMStateType.Ready));
 			}
 		}
@@ -25,7 +25,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 			{
 				rig.Device.Port = rig.Device.Port + "-missing";
 				Assert.False(rig.Open());
-				Assert.DoesNotContain("DeviceInitialized 10004", rig.Events);
+				Assert.Empty(rig.Recorded("DeviceInitialized 10004"));
 			}
 		}
 
@@ -36,7 +36,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 			{
 				rig.Open();
 				Assert.True(rig.WaitFor("SignalStrengthChanged SEVENTY_FIVE", 20));
-				Assert.Contains("NetworkSwitched 10803", rig.Events);
+				Assert.True(rig.WaitFor("NetworkSwitched 10803", 1));
 				Assert.True(rig.WaitFor("NetworkStateChanged 10602 STATE_REGISTERED", 1));
 				Assert.Equal("Edge Home", ((Gen25Network) rig.Plugin.Selected).Name);
 			}

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using CyreZo;
 using Xunit;
@@ -37,7 +38,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 				Assert.True(rig.Plugin.SaveEntry(entry(7, "+447712345678", "Alice Smith")));
 				Assert.True(rig.Plugin.SaveEntry(entry(2, "01234567", "Bob")));
 				PhonebookCollection entries = rig.Plugin.GetEntries();
-				Assert.Equal(new string[] { "2 01234567 Bob", "7 +447712345678 Alice Smith" }, new System.Collections.Generic.List<PhonebookEntry>(entries).ConvertAll(e => e.Index + " " + e.Number + " " + e.Name).ToArray());
+				Assert.Equal(new string[] { "2 01234567 Bob", "7 +447712345678 Alice Smith" }, entries.Select(e => e.Index + " " + e.Number + " " + e.Name));
 				Assert.Contains("+CPBR: 7,\"+447712345678\",145,", rig.Modem.Answer("AT+CPBR=7"));
 			}
 		}

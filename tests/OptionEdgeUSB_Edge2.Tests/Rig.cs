@@ -17,7 +17,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 		public SimulatedModem Modem;
 		public PCCardModem Device = new PCCardModem();
 		public OptionEdgePlugin Plugin;
-		public List<string> Events = new List<string>();
+		private List<string> events = new List<string>();
 
 		public Rig(string pin = null, params string[] sms)
 		{
@@ -44,10 +44,10 @@ namespace OptionEdgeUSB_Edge2.Tests
 
 		private void record(string text)
 		{
-			lock(Events)
+			lock(events)
 			{
-				Events.Add(text);
-				Monitor.PulseAll(Events);
+				events.Add(text);
+				Monitor.PulseAll(events);
 			}
 		}
 
@@ -55,22 +55,29 @@ namespace OptionEdgeUSB_Edge2.Tests
 		public bool WaitFor(string text, int seconds)
 		{
 			DateTime end = DateTime.Now.AddSeconds(seconds);
-			lock(Events)
+			lock(events)
 			{
-				while(!Events.Exists(e => e.StartsWith(text)))
+				while(!events.Exists(e => e.StartsWith(text)))
 				{
 					int left = (int) (end - DateTime.Now).TotalMilliseconds;
-					if(left <= 0 || !Monitor.Wait(Events, left))
+					if(left <= 0 || !Monitor.Wait(events, left))
 						return false;
 				}
 				return true;
 			}
 		}
 
+		//The events recorded so far that start with text, in their order
+		public string[] Recorded(string text)
+		{
+			lock(events)
+				return events.FindAll(e => e.StartsWith(text)).ToArray();
+		}
+
 		public void Clear()
 		{
-			lock(Events)
-				Events.Clear();
+			lock(events)
+				events.Clear();
 		}
 
 		public void Dispose()

@@ -13,7 +13,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 			using(Rig rig = new Rig("1234"))
 			{
 				Assert.True(rig.Open());
-				Assert.Contains("SIMSecurityEventOccurred 50204", rig.Events);
+				Assert.True(rig.WaitFor("SIMSecurityEventOccurred 50204", 0));
 				Assert.True(rig.Plugin.SIMStatus.getStatus(SIMStateType.PINRequired));
 
 				Assert.False(rig.Plugin.EnterCredentials("0000", null));
