@@ -771,8 +771,8 @@ namespace CyreZo
 				if(openCalled)
 				{
 					bugHandler.Log(LogInfoLevel.INFO, "Device already opened.", Errors.AssemblyName);
-					isReady = success = nullObject = true;
-					return true;
+					success = nullObject = isReady;
+					return success;
 				}
 
 				Monitor.Enter(this);
@@ -1259,7 +1259,7 @@ namespace CyreZo
 							field = field.Replace("COPS: ", "");
 						}
 
-						string[] networkResults = Regex.Split(field, "\\),");
+						string[] networkResults = Regex.Split(field.Split(new string[] { ",," }, StringSplitOptions.None)[0], "\\),");
 
 						if(networkResults.Length > 0)
 						{
@@ -2036,7 +2036,7 @@ namespace CyreZo
 
 					try
 					{
-						if(Monitor.TryEnter(modem, Errors.MONITOR_WAIT) && smsConfigured)
+						if(smsConfigured && Monitor.TryEnter(modem, Errors.MONITOR_WAIT))
 						{
 							lockTaken = true;
 							returnValue = modem.SendMessage(newSMS);
@@ -2271,6 +2271,7 @@ namespace CyreZo
 					{
 						lockTaken = true;
 						modem.WriteEntry(newEntry);
+						success = true;
 					}
 				}
 				catch(Exception fault)
@@ -2282,8 +2283,6 @@ namespace CyreZo
 					if(lockTaken)
 						Monitor.Exit(modem);
 				}
-				
-				success = true;
 			}
 			catch(Exception fault)
 			{

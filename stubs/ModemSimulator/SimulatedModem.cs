@@ -304,7 +304,7 @@ namespace ModemSimulator
 					string[] found = new string[names.Length];
 					for(int i = 0; i < names.Length; i++)
 						found[i] = "(" + (i == FORBIDDEN ? 3 : registered && i == network ? 2 : 1) + ",\"" + names[i] + "\",\"" + shortNames[i] + "\",\"" + numerics[i] + "\")";
-					return ok("+COPS: " + String.Join(",", found));
+					return ok("+COPS: " + String.Join(",", found) + ",,(0,1,3,4),(0,1,2)");
 				case "+COPS=":
 					//0: automatic, back to the home network; 1,0,"long name": that one
 					int chosen = a[0] == "0" ? 0 : Array.IndexOf(names, a[a.Length - 1]);

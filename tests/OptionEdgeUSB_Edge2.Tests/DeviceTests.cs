@@ -25,6 +25,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 			{
 				rig.Device.Port = rig.Device.Port + "-missing";
 				Assert.False(rig.Open());
+				Assert.False(rig.Plugin.OpenDevice());
 				Assert.Empty(rig.Recorded("DeviceInitialized 10004"));
 			}
 		}

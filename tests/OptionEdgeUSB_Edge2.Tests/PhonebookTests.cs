@@ -37,6 +37,7 @@ namespace OptionEdgeUSB_Edge2.Tests
 				rig.Open();
 				Assert.True(rig.Plugin.SaveEntry(entry(7, "+447712345678", "Alice Smith")));
 				Assert.True(rig.Plugin.SaveEntry(entry(2, "01234567", "Bob")));
+				Assert.False(rig.Plugin.SaveEntry(entry(251, "01234567", "Carol")));
 				PhonebookCollection entries = rig.Plugin.GetEntries();
 				Assert.Equal(new string[] { "2 01234567 Bob", "7 +447712345678 Alice Smith" }, entries.Select(e => e.Index + " " + e.Number + " " + e.Name));
 				Assert.Contains("+CPBR: 7,\"+447712345678\",145,", rig.Modem.Answer("AT+CPBR=7"));

@@ -39,6 +39,18 @@ namespace OptionEdgeUSB_Edge2.Tests
 		}
 
 		[Fact]
+		public void SendSMSWithoutServiceCentreLeavesTheModemFree()
+		{
+			using(Rig rig = new Rig("1234"))
+			{
+				rig.Open();
+				Assert.Equal(0, rig.Plugin.SendSMS(SUBMIT));
+				Assert.True(rig.Plugin.EnterCredentials("1234", null));
+				Assert.True(rig.WaitFor("NetworkStateChanged 10602 STATE_REGISTERED", 30));
+			}
+		}
+
+		[Fact]
 		public void ReadAllSMSReturnsTheReceivedMessagesAndDeletesThem()
 		{
 			using(Rig rig = new Rig(null, DELIVER))
