@@ -762,7 +762,7 @@ namespace CyreZo
 		public override bool OpenDevice()
 		{
 			bool success = false;
-			bool nullObject = false;
+			bool ready = false;
 
 			try
 			{
@@ -771,7 +771,7 @@ namespace CyreZo
 				if(openCalled)
 				{
 					bugHandler.Log(LogInfoLevel.INFO, "Device already opened.", Errors.AssemblyName);
-					success = nullObject = isReady;
+					success = ready = isReady;
 					return success;
 				}
 
@@ -791,7 +791,7 @@ namespace CyreZo
 
 				if(isReady == false)
 				{
-					object applySIM = null;
+					object pinState = null;
 
 					modem = new ATBasedModem();
 					modem.Open(@"\\.\" + ((PCCardModem) device).Port);
@@ -823,10 +823,10 @@ namespace CyreZo
 						simState.setStatus(SIMStateType.Ready, true);
 
 						//Check if pin is Configured
-						applySIM = modem.Pin(ATCommandType.READ, null, null);
-						if(applySIM != null && applySIM is SIMStateTypes)
+						pinState = modem.Pin(ATCommandType.READ, null, null);
+						if(pinState != null && pinState is SIMStateTypes)
 						{
-						    simState = (SIMStateTypes) applySIM;
+						    simState = (SIMStateTypes) pinState;
 							if(simState.getStatus(SIMStateType.PINRequired) || simState.getStatus(SIMStateType.PUKRequired))
 								onSIMSecurityEventOccurred(50204, "SIM locked, credentials required.");
 						}
@@ -864,10 +864,10 @@ namespace CyreZo
 					startThread();
 					thrdOptionEdge.Start(); //IMPORTANT: Thread must always remain at the end of open events.
 
-					nullObject = success = true;
+					ready = success = true;
 				}
 				else
-					nullObject = success = true;
+					ready = success = true;
 			}
 			catch(Exception Fault)
 			{
@@ -880,7 +880,7 @@ namespace CyreZo
 				try
 				{
 					isCriticalActRunning = false;
-					isReady = nullObject;
+					isReady = ready;
 				}
 				finally
 				{
@@ -2187,9 +2187,9 @@ namespace CyreZo
 		public PhonebookMemory GetMemorySettings()
 		{
 			PhonebookMemory memSummary = null;
-			string writeBack;
+			string memory;
 			int first, last;
-			writeBack = "";
+			memory = "";
 			first = last = 0;
 			bool lockTaken = false;
 
@@ -2223,7 +2223,7 @@ namespace CyreZo
 						Monitor.Exit(modem);
 				}
 
-				memSummary = new PhonebookMemory(writeBack, first, last);
+				memSummary = new PhonebookMemory(memory, first, last);
 			}
 			catch(Exception fault)
 			{
