@@ -740,7 +740,7 @@ namespace CyreZo
 				if(Monitor.TryEnter(modem, Errors.MONITOR_WAIT))
 				{
 					lockTaken = true;
-					object pdpCtx = modem.PDPContext(ATCommandType.WRITE, apn, dataCompression, headerCompression);
+					modem.PDPContext(ATCommandType.WRITE, apn, dataCompression, headerCompression);
 				}
 			}
 			catch(Exception)
@@ -1010,9 +1010,7 @@ namespace CyreZo
 
         public override bool ResumeProcess()
         {
-            bool success = false;
-
-            return success;
+            return false;
         }
 
 		#endregion
@@ -1511,8 +1509,6 @@ namespace CyreZo
 					}
 					else if(value == true)
 					{
-						string field;
-
 						try
 						{
 							Thread.Sleep(2000);
@@ -1521,7 +1517,7 @@ namespace CyreZo
 							if(Monitor.TryEnter(modem, Errors.MONITOR_WAIT))
 							{
 								lockTaken = true;
-								field = modem.Write("AT+COPS=0,0", 4000);
+								modem.Write("AT+COPS=0,0", 4000);
 							}					
 
 							Thread.Sleep(7000);
@@ -1846,8 +1842,6 @@ namespace CyreZo
 
 		public bool DeleteSMS(int index)
 		{
-			bool success = false;
-			
 			throw new ZMException(50401, "Delete SMS not implemented.");
 		}
 
@@ -1919,8 +1913,6 @@ namespace CyreZo
 
 		public bool DeleteAllSMS(int index, SMSFlag flagValue)
 		{
-			bool success = false;
-			
 			throw new ZMException(50401, "Delete all SMS not implemented.");
 		}
 
@@ -1997,18 +1989,12 @@ namespace CyreZo
 		
 		public SMSInfo ReadSMS(int index)
 		{ 
-			SMSInfo smsInfo = null;
-
-
 			throw new ZMException(50401, "Delete all SMS not implemented.");
 
 		}			
 
 		public int SendSMS(SMSInfo newMessage)
 		{ 
-			int returnValue = 0;
-
-
 			throw new ZMException(50401, "Delete all SMS not implemented.");
 		}
 
@@ -2307,9 +2293,7 @@ namespace CyreZo
 		
 		public bool DeleteEntry(int index)
 		{
-			bool success = true;
-			
-			return success; 
+			return true;
 		}
 
 		public PhonebookCollection GetEntries()
