@@ -256,7 +256,7 @@ namespace CyreZo
 											{
 												if(!isCriticalActRunning)
 												{
-													newSignalStrength = (SignalStrengthType) getRssi();
+													newSignalStrength = getRssi();
 													if(isCriticalActRunning)
 														break;
 
@@ -1073,7 +1073,7 @@ namespace CyreZo
 						}
 
 						//Update Modem Specific Data
-						((PCCardModem) device).Driver = strModelId;
+						device.Driver = strModelId;
 						((PCCardModem) device).Manufacturer = strManufacturer;
 						((PCCardModem) device).Firmware = strRevId;
 					}
@@ -1857,7 +1857,7 @@ namespace CyreZo
 			}
 			set
 			{
-				SMSSettings newSettings = (SMSSettings) value;
+				SMSSettings newSettings = value;
 				bool lockTaken = false;
 
 				try
